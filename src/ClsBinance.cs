@@ -9,7 +9,7 @@ namespace alneVan {
   
     public static async Task<double> GetServerTimeDiff() {
       double diff=0;
-      string furl="https://fapi.binance.com/fapi/v1/time";
+      string furl=(Environment.GetEnvironmentVariable("BINANCE_URL")??"https://fapi.binance.com")+"/fapi/v1/time";
       using(HttpClient client = new HttpClient()) {
         string rstr=await client.GetStringAsync(furl);
         if(string.IsNullOrEmpty(rstr)) return diff;

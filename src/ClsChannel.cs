@@ -22,7 +22,7 @@ namespace alneVan {
       SubscriptionName sname=null;
       Global.AddInfo("Wait to listen channel "+subid);
       try {
-        var subscriber=await SubscriberServiceApiClient.CreateAsync();
+        var subscriber=await new SubscriberServiceApiClientBuilder{EmulatorDetection=Google.Api.Gax.EmulatorDetection.EmulatorOrProduction}.BuildAsync();
 
         TopicName topicName=TopicName.FromProjectTopic(Global.projectId,topic);
         sname=new SubscriptionName(Global.projectId,subid);
@@ -32,18 +32,17 @@ namespace alneVan {
         Global.AddInfo($"*** WARNING: overwrite the existed Subscription {subid}. ***");
       }
       
-      var sc=await SubscriberClient.CreateAsync(sname);
+      var sc=await new SubscriberClientBuilder{SubscriptionName=sname,EmulatorDetection=Google.Api.Gax.EmulatorDetection.EmulatorOrProduction}.BuildAsync();
       Global.AddInfo("Listen to "+subid);
       Global.subscriptionIds.Add(subid);
 
       var startTask=sc.StartAsync((PubsubMessage message,CancellationToken cancel) => {
-        var mstr=Encoding.UTF8.GetString(message.Data.ToArray());
+        var mstr=System.Text.Encoding.UTF8.GetString(message.Data.ToArray());
         // The handler blocks until the command finishes, so the ten-second ack deadline can pass
         // for slow commands.
         Global.monitor.RunCommand(mstr).Wait();
-        // Every message is nacked, so the service may deliver it again; commands should cope with
-        // being run more than once.
-        return Task.FromResult(SubscriberClient.Reply.Nack);
+        // Every message is acked, so the service does not deliver it again.
+        return Task.FromResult(SubscriberClient.Reply.Ack);
       });
       // The subscriber task is not awaited, so this returns while listening goes on in the
       // background.
@@ -62,7 +61,7 @@ namespace alneVan {
           var projectId=Global.projectId;
           if(!string.IsNullOrEmpty(subId)) {
             Global.AddInfo("Wait to remove channel "+subId);
-            var subscriberService=SubscriberServiceApiClient.Create();
+            var subscriberService=new SubscriberServiceApiClientBuilder{EmulatorDetection=Google.Api.Gax.EmulatorDetection.EmulatorOrProduction}.Build();
             var subscriptionName=new SubscriptionName(projectId,subId);
             tasks.Add(subscriberService.DeleteSubscriptionAsync(subscriptionName));
           }

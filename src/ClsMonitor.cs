@@ -60,7 +60,7 @@ namespace alneVan {
       TopicName topicName=TopicName.FromProjectTopic(projectId, topicId);
 
       // The publisher is created lazily on first use and then reused.
-      if(_publisher==null) _publisher=await PublisherClient.CreateAsync(topicName);
+      if(_publisher==null) _publisher=await new PublisherClientBuilder{TopicName=topicName,EmulatorDetection=Google.Api.Gax.EmulatorDetection.EmulatorOrProduction}.BuildAsync();
       await _publisher.PublishAsync(msg);
     }
 
@@ -335,7 +335,7 @@ namespace alneVan {
 
     public async Task TeleString(string info) {
       try {
-        string furl="https://script.google.com/macros/s/SCRIPT_ID_PLACEHOLDER";
+        string furl=Environment.GetEnvironmentVariable("TELE_URL")??"https://script.google.com/macros/s/SCRIPT_ID_PLACEHOLDER";
         furl+="/exec?say=";
         // The text is escaped because it goes into the query string.
         furl+=Uri.EscapeDataString(info??"");

@@ -74,6 +74,7 @@ namespace alneVan
             // notofy worker service is stopped
             Global.monitor.SendStatus("notify", "stop", 0).Wait();
             Global.AddInfo("Stop Server.");
+            if (!Global.KEEP_CHANNEL) Global.channel.RemoveSubscription().Wait();
 
             // delay exit for one second
             _ = DelayExit(code);

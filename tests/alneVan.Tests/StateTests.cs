@@ -1,0 +1,73 @@
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace alneVan.Tests;
+
+public class StateTests
+{
+    [Fact]
+    public async Task WorkerTypeOfAPackerFollowsItsAccountsBroker()
+    {
+        await Server.Ready;
+        Assert.Equal("okx", await Global.firestore.GetWorkerTypeByPacker("p1", "T1"));
+        Assert.Equal("galroza", await Global.firestore.GetWorkerTypeByPacker("p2", "T1"));
+        Assert.Equal("", await Global.firestore.GetWorkerTypeByPacker("p1", "T9"));
+        Assert.Equal("", await Global.firestore.GetWorkerTypeByPacker("nopk", "T1"));
+        Assert.Equal("T1", await Global.firestore.GetServerId("s1"));
+        Assert.Equal("", await Global.firestore.GetServerId("none"));
+    }
+
+    [Fact]
+    public async Task StatusPassReadsQuotesAndSavesTheStatusDocument()
+    {
+        await Server.Ready;
+        Directory.CreateDirectory("Quotes");
+        string Quote(string id, DateTime time) => "{\"id\":\"" + id + "\",\"server\":\"T1\",\"timestamp\":\""
+            + time.ToString(ClsServerStatus.timefmt) + "\",\"position\":3,\"qe\":{\"price\":7.5,\"price2\":7.6}}";
+        File.WriteAllText("Quotes/w5.quote", Quote("w5", DateTime.Now));
+        File.WriteAllText("Quotes/w6.quote", Quote("w6", DateTime.Now.AddHours(-2)));
+
+        await Global.status.UpdateWorkerStatus();
+        await Global.status.SaveToDb();
+
+        Assert.False(File.Exists("Quotes/w6.quote"));
+        var status = JObject.Parse(File.ReadAllText($"Firestore/{Global.projectId}/Status/T1.json"));
+        Assert.Equal(3m, (decimal)status["workers"]["w5"]["position"]);
+        Assert.Equal(7.6m, (decimal)status["workers"]["w5"]["Quote2"]);
+        Assert.Null(status["workers"]["w6"]);
+        Assert.Equal("T1", (string)status["serverId"]);
+        Assert.Equal(Global.upTime.ToString(ClsServerStatus.timefmt), (string)status["upTime"]);
+    }
+
+    [Fact]
+    public async Task TenthCheckCountsTheStartedPackerAndReportsAZombieWorker()
+    {
+        await Server.Ready;
+        File.Copy("galrozaPacker.dll", "testWorker.dll", true);
+        File.Copy("galrozaPacker.runtimeconfig.json", "testWorker.runtimeconfig.json", true);
+        try
+        {
+            await Global.monitor.RunCommand("start packer-p1%T1");
+            Assert.True(Global.monitor.ExecuteWorker("test", "zw1", "T1"));
+            await Task.Delay(1000);
+            for (int i = 0; i < 10; i++)
+            {
+                Assert.False(Global.packerState.IsRunning("p1"));
+                await Global.packerState.DoCheckWorkers("Packer");
+                await Global.workerState.DoCheckWorkers("Worker");
+            }
+
+            Assert.True(Global.packerState.IsRunning("p1"));
+            Assert.NotNull(await Server.Receive("** Worker-zw1 is a zombie process."));
+            await Global.monitor.RunCommand("start packer-p1%T1");
+            Assert.NotNull(await Server.Receive("Try to start a running Packer-p1%T1 again. Failed."));
+            await Global.monitor.RunCommand("stop packer-p1%T1");
+            Assert.False(Global.packerState.IsRunning("p1"));
+        }
+        finally
+        {
+            Server.Kill("galrozaPacker.dll p1 T1");
+            Server.Kill("testWorker.dll zw1 T1");
+        }
+    }
+}
