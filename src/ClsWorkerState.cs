@@ -219,9 +219,12 @@ public class ClsWorkerState : List<ClsWorkerEntry>
                             await Global.monitor.SendWarning(
                                 $"** {worker}-{we.workerId} should run but not.");                            
 
-                            // After a restart the entry stays Running with its old startTime, so
-                            // it is restarted again on each check while it is still missing.
-                            await Global.monitor.CmdStart("worker-" + we.workerId);
+                            // A worker's entry stays Running with its old startTime, so it is
+                            // tried again on each check while it is still missing; a packer's
+                            // start gives it a new startTime.
+                            await Global.monitor.CmdStart(ispacker
+                                ? "packer-" + we.workerId + "%" + Global.auth.serverId
+                                : "worker-" + we.workerId);
 
                             await Global.monitor.SendWarning(
                                 $"** Restart {worker}-{we.workerId}.");

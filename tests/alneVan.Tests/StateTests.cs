@@ -40,7 +40,7 @@ public class StateTests
     }
 
     [Fact]
-    public async Task TenthCheckCountsTheStartedPackerAndReportsAZombieWorker()
+    public async Task TenthCheckCountsTheStartedPackerRestartsAMissingOneAndReportsAZombieWorker()
     {
         await Server.Ready;
         File.Copy("galrozaPacker.dll", "testWorker.dll", true);
@@ -48,6 +48,8 @@ public class StateTests
         try
         {
             await Global.monitor.RunCommand("start packer-p1%T1");
+            Global.packerState.SetStart("p2");
+            var missingSince = Global.packerState.Find(x => x.workerId == "p2").startTime = DateTime.Now.AddMinutes(-2);
             Assert.True(Global.monitor.ExecuteWorker("test", "zw1", "T1"));
             await Task.Delay(1000);
             for (int i = 0; i < 10; i++)
@@ -59,6 +61,8 @@ public class StateTests
 
             Assert.True(Global.packerState.IsRunning("p1"));
             Assert.NotNull(await Server.Receive("** Worker-zw1 is a zombie process."));
+            Assert.NotNull(await Server.Receive("** Restart Packer-p2."));
+            Assert.True(Global.packerState.Find(x => x.workerId == "p2").startTime > missingSince);
             await Global.monitor.RunCommand("start packer-p1%T1");
             Assert.NotNull(await Server.Receive("Try to start a running Packer-p1%T1 again. Failed."));
             await Global.monitor.RunCommand("stop packer-p1%T1");
@@ -66,7 +70,7 @@ public class StateTests
         }
         finally
         {
-            Server.Kill("galrozaPacker.dll p1 T1");
+            Server.Kill("galrozaPacker.dll p[12] T1");
             Server.Kill("testWorker.dll zw1 T1");
         }
     }
