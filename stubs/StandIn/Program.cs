@@ -70,7 +70,6 @@ class Broker
     public string Publish(string topic, PubsubMessage message)
     {
         message.MessageId = Interlocked.Increment(ref _lastId).ToString();
-        message.PublishTime = Timestamp.FromDateTime(DateTime.UtcNow);
         Console.WriteLine(topic + ": " + message.Data.ToStringUtf8());
         foreach (var box in _mailboxes.Values.Where(x => x.Topic == topic || x.Topic.EndsWith("/topics/" + topic)))
             box.Waiting.Enqueue(message);
@@ -107,14 +106,14 @@ class Broker
     /// <summary>
     /// A deadline of 0, a nack, puts the message back to be delivered again.
     /// </summary>
-    public void ModifyAckDeadline(string subscription, IEnumerable<string> ackIds, IEnumerable<int> seconds)
+    public void ModifyAckDeadline(string subscription, IEnumerable<string> ackIds, int seconds)
     {
         var box = Find(subscription);
-        foreach (var (ackId, second) in ackIds.Zip(seconds))
+        foreach (var ackId in ackIds)
         {
             if (!box.Leased.TryGetValue(ackId, out var lease)) continue;
-            if (second > 0)
-                box.Leased[ackId] = (lease.message, DateTime.UtcNow.AddSeconds(second));
+            if (seconds > 0)
+                box.Leased[ackId] = (lease.message, DateTime.UtcNow.AddSeconds(seconds));
             else if (box.Leased.TryRemove(ackId, out _))
                 box.Waiting.Enqueue(lease.message);
         }
@@ -162,8 +161,7 @@ class SubscriberService(Broker broker) : Subscriber.SubscriberBase
 
     public override Task<Empty> ModifyAckDeadline(ModifyAckDeadlineRequest request, ServerCallContext context)
     {
-        broker.ModifyAckDeadline(request.Subscription, request.AckIds,
-            request.AckIds.Select(_ => request.AckDeadlineSeconds));
+        broker.ModifyAckDeadline(request.Subscription, request.AckIds, request.AckDeadlineSeconds);
         return Task.FromResult(new Empty());
     }
 
@@ -172,10 +170,10 @@ class SubscriberService(Broker broker) : Subscriber.SubscriberBase
     {
         if (!await requestStream.MoveNext()) return;
         var subscription = requestStream.Current.Subscription;
-        Handle(subscription, requestStream.Current);
+        // The client acks by Acknowledge and ModifyAckDeadline; its later requests only keep the stream.
         var reading = Task.Run(async () =>
         {
-            while (await requestStream.MoveNext()) Handle(subscription, requestStream.Current);
+            while (await requestStream.MoveNext()) { }
         });
         while (!reading.IsCompleted && !context.CancellationToken.IsCancellationRequested)
         {
@@ -185,12 +183,5 @@ class SubscriberService(Broker broker) : Subscriber.SubscriberBase
             else
                 await Task.Delay(100);
         }
-    }
-
-    // Acks and deadlines can also come on the stream.
-    private void Handle(string subscription, StreamingPullRequest request)
-    {
-        broker.Acknowledge(subscription, request.AckIds);
-        broker.ModifyAckDeadline(subscription, request.ModifyDeadlineAckIds, request.ModifyDeadlineSeconds);
     }
 }

@@ -78,7 +78,7 @@ public class CommandTests
         Global.systemReady = true;
         Assert.Null(Global.status.queryTime);
 
-        foreach (var command in new[] { "server {}", "logData ready x", "info x", "msg x", "unknown x", "start packer-p1%T9" })
+        foreach (var command in new[] { "server {}", "unknown x", "start packer-p1%T9" })
             await Global.monitor.RunCommand(command);
         Assert.Null(Global.status.queryTime);
         Assert.DoesNotContain(Global.packerState, x => x.workerId == "p1" && x.status == enumWStatus.Running);

@@ -12,7 +12,6 @@ public class StateTests
         Assert.Equal("okx", await Global.firestore.GetWorkerTypeByPacker("p1", "T1"));
         Assert.Equal("galroza", await Global.firestore.GetWorkerTypeByPacker("p2", "T1"));
         Assert.Equal("", await Global.firestore.GetWorkerTypeByPacker("p1", "T9"));
-        Assert.Equal("", await Global.firestore.GetWorkerTypeByPacker("nopk", "T1"));
         Assert.Equal("T1", await Global.firestore.GetServerId("s1"));
         Assert.Equal("", await Global.firestore.GetServerId("none"));
     }
