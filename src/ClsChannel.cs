@@ -40,8 +40,12 @@ namespace alneVan {
         var mstr=System.Text.Encoding.UTF8.GetString(message.Data.ToArray());
         // The handler blocks until the command finishes, so the ten-second ack deadline can pass
         // for slow commands.
-        Global.monitor.RunCommand(mstr).Wait();
-        // Every message is acked, so the service does not deliver it again.
+        try {
+          Global.monitor.RunCommand(mstr).Wait();
+        } catch(Exception e) {
+          Global.AddInfo("Command "+mstr+" failed. Exception: "+e.Message);
+        }
+        // Every message is acked, also a failed one, so the service does not deliver it again.
         return Task.FromResult(SubscriberClient.Reply.Ack);
       });
       // The subscriber task is not awaited, so this returns while listening goes on in the

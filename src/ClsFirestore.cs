@@ -120,6 +120,7 @@ namespace alneVan {
         await docRef.SetAsync(xdata);
       } catch(Exception e) {
         Global.AddInfo("WriteLog failed. Exception: "+e.Message);
+        throw;
       }
     }
 

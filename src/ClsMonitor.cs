@@ -215,14 +215,14 @@ namespace alneVan {
       }
     }
     public bool ExecutePacker(string workerType, string packerId, string serverId) {
-      string arg="galrozaPacker.dll " + packerId + " " + serverId;
+      string arg=workerType+"Packer.dll " + packerId + " " + serverId;
       try {
         var startInfo=new ProcessStartInfo("dotnet");
-        startInfo.ArgumentList.Add("galrozaPacker.dll");
+        startInfo.ArgumentList.Add(workerType+"Packer.dll");
         startInfo.ArgumentList.Add(packerId);
         startInfo.ArgumentList.Add(serverId);
         Global.AddInfo("dotnet "+arg);
-        Process proc=Process.Start(startInfo);
+        using Process proc=Process.Start(startInfo);
         if(proc==null) {
           Global.AddInfo("Can not execute dotnet "+arg+".");
           return false;

@@ -32,10 +32,6 @@ public class ClsServerStatus
         // No Quotes folder means nothing to refresh; existing worker entries stay as they were.
         if (!Directory.Exists("Quotes")) return;
 
-        // Clears the process counts of the worker state; they stay zero until the next process
-        // scan refills them.
-        Global.workerState.CheckPrepare();
-
         // get latest worker package
         var names = Directory.GetFiles("Quotes");
         var jstr = "";

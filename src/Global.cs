@@ -114,6 +114,7 @@ namespace alneVan
 
             // Every call to Error ends the process, so Assert failures are fatal.
             Program.ProgramExit(-1);
+            Environment.Exit(-1);
         }
 
         internal static void Assert(bool flag, string msg)

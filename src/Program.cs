@@ -45,6 +45,7 @@ namespace alneVan
             catch (Exception e)
             {
                 Global.AddInfo("Exception: " + e.Message);
+                Environment.ExitCode = -1;
             }
         }
 

@@ -20,6 +20,17 @@ public class CommandTests
     }
 
     [Fact]
+    public async Task ACommandThatFailsOnClientQIsLoggedOnceAndNotDeliveredAgain()
+    {
+        await Server.Ready;
+        await Server.Command("logReq server-T1-2022");
+        await Task.Delay(3000);
+
+        var log = File.ReadAllText($"Log/alneVan-{Server.Id}.log");
+        Assert.Single(log.Split('\n'), x => x.Contains("Command logReq server-T1-2022 failed."));
+    }
+
+    [Fact]
     public async Task WorkerPackageOnClientQUpdatesOnlyThisServersWorker()
     {
         await Server.Ready;

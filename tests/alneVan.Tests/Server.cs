@@ -23,7 +23,7 @@ public static class Server
 
     private static async Task Start()
     {
-        foreach (var folder in new[] { "Firestore", "Quotes" })
+        foreach (var folder in new[] { "Firestore", "Quotes", "Log" })
             if (Directory.Exists(folder)) Directory.Delete(folder, true);
         Global.GetProjectId();
         Global.auth.SetIds(Id);
@@ -94,4 +94,14 @@ public static class Server
     }
 
     public static void Kill(string cmdline) => Process.Start("pkill", ["-f", cmdline]).WaitForExit();
+
+    /// <summary>
+    /// 0 when a process runs with the command line, as pgrep -f gives.
+    /// </summary>
+    public static int Find(string cmdline)
+    {
+        using var pgrep = Process.Start("pgrep", ["-f", cmdline]);
+        pgrep.WaitForExit();
+        return pgrep.ExitCode;
+    }
 }

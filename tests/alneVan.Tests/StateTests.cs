@@ -42,14 +42,20 @@ public class StateTests
     public async Task TenthCheckCountsTheStartedPackerRestartsAMissingOneAndReportsAZombieWorker()
     {
         await Server.Ready;
-        File.Copy("galrozaPacker.dll", "testWorker.dll", true);
-        File.Copy("galrozaPacker.runtimeconfig.json", "testWorker.runtimeconfig.json", true);
+        foreach (var name in new[] { "testWorker", "okxPacker" })
+        {
+            File.Copy("galrozaPacker.dll", name + ".dll", true);
+            File.Copy("galrozaPacker.runtimeconfig.json", name + ".runtimeconfig.json", true);
+        }
         try
         {
+            // p1's worker trades on okx, so its packer is okxPacker.dll.
             await Global.monitor.RunCommand("start packer-p1%T1");
             Global.packerState.SetStart("p2");
             var missingSince = Global.packerState.Find(x => x.workerId == "p2").startTime = DateTime.Now.AddMinutes(-2);
             Assert.True(Global.monitor.ExecuteWorker("test", "zw1", "T1"));
+            Global.workerState.SetStart("zw2");
+            Assert.True(Global.monitor.ExecuteWorker("test", "zw2", "T1"));
             await Task.Delay(1000);
             for (int i = 0; i < 10; i++)
             {
@@ -59,6 +65,11 @@ public class StateTests
             }
 
             Assert.True(Global.packerState.IsRunning("p1"));
+            Assert.Equal(0, Server.Find("okxPacker.dll p1 T1"));
+            // The status pass of the next minutes keeps what the scan counted.
+            Directory.CreateDirectory("Quotes");
+            await Global.status.UpdateWorkerStatus();
+            Assert.True(Global.workerState.IsRunning("zw2"));
             Assert.NotNull(await Server.Receive("** Worker-zw1 is a zombie process."));
             Assert.NotNull(await Server.Receive("** Restart Packer-p2."));
             Assert.True(Global.packerState.Find(x => x.workerId == "p2").startTime > missingSince);
@@ -69,8 +80,8 @@ public class StateTests
         }
         finally
         {
-            Server.Kill("galrozaPacker.dll p[12] T1");
-            Server.Kill("testWorker.dll zw1 T1");
+            Server.Kill("Packer.dll p[12] T1");
+            Server.Kill("testWorker.dll zw[12] T1");
         }
     }
 }
