@@ -130,7 +130,7 @@ namespace alneVan {
       if(wstr.StartsWith("worker-")) {
         await CmdStartWorker(wstr);
       } else if(wstr.StartsWith("packer-")) {
-        await CmdStartPicker(wstr);
+        await CmdStartPacker(wstr);
       }
     }
 
@@ -143,7 +143,7 @@ namespace alneVan {
       await Global.monitor.SendWarning(msg);
       return;
     }
-    public async Task CmdStartPicker(string wstr) {
+    public async Task CmdStartPacker(string wstr) {
       // The id has the form packerId%serverId, for example "packer-p1%s1" gives "p1" and "s1".
       string []parts=wstr.Substring(7).Split('%');
       if(parts.Length!=2) return;
