@@ -55,9 +55,7 @@ namespace alneVan {
 
     PublisherClient _publisher=null;
     public async Task SendString(string msg) {
-      string projectId=Global.projectId;
-      string topicId="serverQ";
-      TopicName topicName=TopicName.FromProjectTopic(projectId, topicId);
+      TopicName topicName=TopicName.FromProjectTopic(Global.projectId, Global.topicServer);
 
       // The publisher is created lazily on first use and then reused.
       if(_publisher==null) _publisher=await new PublisherClientBuilder{TopicName=topicName,EmulatorDetection=Google.Api.Gax.EmulatorDetection.EmulatorOrProduction}.BuildAsync();
@@ -295,7 +293,7 @@ namespace alneVan {
     async Task CmdQuery(string param) {
       if(param=="worker" || param=="all") {
         // query will get response by itself        
-        Global.status.queryTime=DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss");
+        Global.status.queryTime=DateTime.Now.ToString(ClsServerStatus.timefmt);
       }
 
       if(param=="server" || param=="all") {
@@ -320,7 +318,7 @@ namespace alneVan {
       }
        
       ws.workerId=pkg.id;
-      ws.timestamp=DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss");
+      ws.timestamp=DateTime.Now.ToString(ClsServerStatus.timefmt);
       if(pkg.status!=null)
         ws.status=pkg.status;
       ws.position=pkg.position;
@@ -328,7 +326,7 @@ namespace alneVan {
       // A zero price means no quote, so the last known quote is kept.
       if(pkg.qe!=null && pkg.qe.price != 0) {
         ws.Quote=pkg.qe.price;
-        ws.QTime=pkg.qe.timestamp.ToString("yyyy/MM/dd HH:mm:ss");
+        ws.QTime=pkg.qe.timestamp.ToString(ClsServerStatus.timefmt);
       }
       await Task.Delay(0);
     }
