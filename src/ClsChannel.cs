@@ -62,11 +62,10 @@ namespace alneVan {
         // visited.
         for(int i=slist.Count-1;i>=0;i--) {
           var subId=slist[i];
-          var projectId=Global.projectId;
           if(!string.IsNullOrEmpty(subId)) {
             Global.AddInfo("Wait to remove channel "+subId);
             var subscriberService=new SubscriberServiceApiClientBuilder{EmulatorDetection=Google.Api.Gax.EmulatorDetection.EmulatorOrProduction}.Build();
-            var subscriptionName=new SubscriptionName(projectId,subId);
+            var subscriptionName=new SubscriptionName(Global.projectId,subId);
             tasks.Add(subscriberService.DeleteSubscriptionAsync(subscriptionName));
           }
           slist.RemoveAt(i);

@@ -37,8 +37,7 @@ namespace alneVan {
       var stmap=sndic["stg"] as Dictionary<string,object>;
       if(stmap==null) return ""; 
         
-      var serverId=Get<string>(stmap, "Server");
-      return serverId;
+      return Get<string>(stmap, "Server");
     }
 
     public async Task<string> GetPackId(string workerId) {
@@ -52,8 +51,7 @@ namespace alneVan {
       if(stmap==null) return ""; 
       if(!stmap.ContainsKey("Packer")) return "";
         
-      var packerId=Get<string>(stmap, "Packer");
-      return packerId;
+      return Get<string>(stmap, "Packer");
     }
 
     public async Task<string> GetWorkerType(string workerId) {
@@ -93,8 +91,7 @@ namespace alneVan {
       // Both fields must match exactly, so a packer is tied to a single server.
       var query=pool.WhereEqualTo("stg.Packer",packerId).WhereEqualTo("stg.Server",serverId);
       QuerySnapshot doc=await query.GetSnapshotAsync();
-      var lst=doc.Documents.Select(x => x.Id).ToList();
-      return lst;
+      return doc.Documents.Select(x => x.Id).ToList();
     }
 
     public async Task<string> GetWorkerTypeByPacker(string packerId, string serverId) {
